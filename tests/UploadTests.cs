@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
@@ -48,7 +47,7 @@ public class UploadTests : IClassFixture<ExampleSite>
 
     public UploadTests(ExampleSite site) { this.site = site; }
 
-    // Posts the page back as a click on Upload does, with the file chosen, or none for a null name.
+    // Posts the page back as a click on Upload does, with the file chosen (an empty name for none).
     string Upload(string fileName, byte[] content)
     {
         string page = site.Client.GetStringAsync("/").Result;
