@@ -138,10 +138,10 @@ namespace WikiWebpart
             if (_file.FileBytes != null && _file.FileBytes.Length != 0)
             {
                 SPWeb web = SPContext.Current.Web;
-                UploadFile(web);
-                // The append runs even when the upload reported that the file already exists, so
-                // the existing image is linked again.
-                getWikiSites(web, _file.FileName);
+                // The append runs when the file was stored or already exists, so an existing
+                // image is linked again; a failed upload appends nothing.
+                if (UploadFile(web))
+                    getWikiSites(web, _file.FileName);
             }
         }
 
@@ -149,7 +149,8 @@ namespace WikiWebpart
         /// Upload in the PictureLibrary
         /// </summary>
         /// <param name="web"></param>
-        private void UploadFile(SPWeb web)
+        /// <returns>true when the file is in the picture library</returns>
+        private bool UploadFile(SPWeb web)
         {
             try
             {
@@ -163,8 +164,8 @@ namespace WikiWebpart
                 catch (ArgumentException)
                 {
                     // A file name that yields an invalid URL ends the upload silently, keeping any
-                    // earlier message.
-                    return;
+                    // earlier message, and reports the failure to the caller.
+                    return false;
                 }
 
                 // An existing file is never overwritten; the user gets the FileExists message
@@ -180,10 +181,12 @@ namespace WikiWebpart
                     // name.
                     _Message = string.Format(rm.GetString("FileExists", cult), Microsoft.SharePoint.Utilities.SPEncode.HtmlEncode(_file.FileName)) + " ";
                 }
+                return true;
             }
             catch (Exception e)
             {
                 _Message = Microsoft.SharePoint.Utilities.SPEncode.HtmlEncode(e.Message);
+                return false;
             }
         }
 

@@ -81,7 +81,7 @@ public class UploadTests : IClassFixture<ExampleSite>
     }
 
     [Fact]
-    public void ExistingFileIsNotOverwrittenButLinkedAgain_EmptyUploadChangesNothing()
+    public void ExistingFileIsNotOverwrittenButLinkedAgain_EmptyOrInvalidUploadChangesNothing()
     {
         Upload("o'k.png", new byte[] { 1 });
         string page = Upload("o'k.png", new byte[] { 2 });
@@ -94,6 +94,11 @@ public class UploadTests : IClassFixture<ExampleSite>
         string before = WikiText();
         page = Upload("", null);
         Assert.Equal(before, WikiText(page));
+        Assert.Equal(before, WikiText());
+        Assert.DoesNotContain("By clicking here", page);
+
+        // A name that gives no valid URL stores nothing, so nothing is linked.
+        page = Upload("a#b.png", new byte[] { 3 });
         Assert.Equal(before, WikiText());
         Assert.DoesNotContain("By clicking here", page);
     }
