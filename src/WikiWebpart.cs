@@ -60,7 +60,7 @@ namespace WikiWebpart
             {
                 _Table = new HtmlTable();
                 Controls.Add(_Table);
-                GetlibraryNames(SPContext.Current.Web);
+                GetLibraryNames(SPContext.Current.Web);
                 // The upload row is built only when both libraries are known; otherwise a prompt
                 // to create the picture library is shown.
                 if (!String.IsNullOrEmpty(_WikiLib) && !String.IsNullOrEmpty(_PicLib))
@@ -84,7 +84,7 @@ namespace WikiWebpart
                     cell2.Controls.Add(_button);
                     row.Controls.Add(cell2);
 
-                    // AddcontroktotheTable
+                    // Add the row to the table
                     _Table.Controls.Add(row);
                 }
                 else
@@ -158,8 +158,8 @@ namespace WikiWebpart
                 SPFile file;
                 try
                 {
-                    string strFieURL = web.Url + "/" + imgLib.Url + "/" + _file.FileName;
-                    file = web.GetFile(strFieURL);
+                    string strFileURL = web.Url + "/" + imgLib.Url + "/" + _file.FileName;
+                    file = web.GetFile(strFileURL);
                 }
                 catch (ArgumentException)
                 {
@@ -194,7 +194,7 @@ namespace WikiWebpart
         /// Get the Libraries
         /// </summary>
         /// <param name="web"></param>
-        private void GetlibraryNames(SPWeb web)
+        private void GetLibraryNames(SPWeb web)
         {
             // Libraries are looked up only when either setting is empty. When several lists share
             // a template, the last one found in the enumeration wins.
