@@ -141,7 +141,7 @@ namespace WikiWebpart
                 // The append runs when the file was stored or already exists, so an existing
                 // image is linked again; a failed upload appends nothing.
                 if (UploadFile(web))
-                    getWikiSites(web, _file.FileName);
+                    InsertImageIntoWikiPage(web, _file.FileName);
             }
         }
 
@@ -222,7 +222,7 @@ namespace WikiWebpart
         /// Set the url in the item
         /// </summary>
         /// <param name="web"></param>
-        private void getWikiSites(SPWeb web, string Filename)
+        private void InsertImageIntoWikiPage(SPWeb web, string Filename)
         {
             try
             {
