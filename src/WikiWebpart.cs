@@ -232,7 +232,6 @@ namespace WikiWebpart
                 // any other page the upload still happens but nothing is appended.
                 if (currentItem != null && (currentItem["WikiField"] != null))
                 {
-                    int ID = currentItem.ID;
                     string wikitext = currentItem["WikiField"].ToString().ToUpper();
                     // The search runs on the upper-cased copy so a lower-case closing div in the
                     // stored markup is found too.
@@ -258,10 +257,10 @@ namespace WikiWebpart
                     // SystemUpdate(false) saves the field without changing the modified time or
                     // editor and without adding a version.
                     currentItem.SystemUpdate(false);
-                    string _ReviewPageUrl = String.Format("{0}?ID={1}", wikiList.Forms[PAGETYPE.PAGE_EDITFORM].ServerRelativeUrl, ID);
+                    string reviewPageUrl = String.Format("{0}?ID={1}", wikiList.Forms[PAGETYPE.PAGE_EDITFORM].ServerRelativeUrl, currentItem.ID);
                     _Message = string.Format(
                         "<div style=\"padding: 20px; margin: 20px; border-style: groove; position: absolute; top: 50%; left: 45%; background-color: #FFFFFF;\" align=\"center\">{0}<br/><strong>{1} <a href=\"{2}\">{3}</a></strong>.</div>",
-                        _Message, rm.GetString("Reload1", cult), _ReviewPageUrl, rm.GetString("Reload2", cult));
+                        _Message, rm.GetString("Reload1", cult), reviewPageUrl, rm.GetString("Reload2", cult));
                 }
             }
             catch (Exception e)
